@@ -1,6 +1,6 @@
 // Stand-in for the device: it plays the device's end of the serial line on a Linux
-// pseudo-terminal, answering the programmer's commands and keeping what they send as it arrives.
-// It decrypts nothing and unlocks nothing.
+// pseudo-terminal, answering the programmer's and the bootloader's commands and keeping what they
+// send as it arrives. It decrypts nothing and unlocks nothing.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -117,11 +117,50 @@ namespace CalnoRen.Stubs
                     Console.WriteLine("Licence: " + Licence.Length + " bytes");
                     return "S\n";
                 }
+                if (cmd == "t")
+                    return "tespbl stand-in\n";
+                if (cmd == "startfw")
+                {
+                    _image.Clear();
+                    return "s\n";
+                }
+                // "data", the length in 2 hex digits, the payload, the checksum in 4 hex digits.
+                if (cmd.StartsWith("data") && cmd.Length >= 10)
+                {
+                    byte[] payload = Convert.FromHexString(cmd.Substring(6, cmd.Length - 10));
+                    if (payload.Length == Convert.ToByte(cmd.Substring(4, 2), 16)
+                        && Fletcher16(payload) == Convert.ToUInt16(cmd.Substring(cmd.Length - 4), 16))
+                    {
+                        _image.AddRange(payload);
+                        return "d\n";
+                    }
+                }
+                if (cmd == "endfw")
+                    return "e\n";
+                if (cmd == "boot")
+                {
+                    File.WriteAllBytes(_imageFile, _image.ToArray());
+                    Console.WriteLine("Image: " + _image.Count + " bytes");
+                    return "b\n";
+                }
             }
             catch (FormatException)
             {
             }
             return cmd[0] + "!\n";
+        }
+
+        /// <summary>Fletcher-16, both sums mod 255, sum2 in the high byte and sum1 in the low.</summary>
+        static ushort Fletcher16(byte[] data)
+        {
+            int sum1 = 0;
+            int sum2 = 0;
+            foreach (byte b in data)
+            {
+                sum1 = (sum1 + b) % 255;
+                sum2 = (sum2 + sum1) % 255;
+            }
+            return (ushort)((sum2 << 8) | sum1);
         }
     }
 }

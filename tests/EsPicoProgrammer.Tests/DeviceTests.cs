@@ -78,6 +78,21 @@ namespace CalnoRen.Tests
         }
 
         [Fact]
+        public void UploadFwStoresTheFileAsSent()
+        {
+            string firmwareFile = Path.GetTempFileName();
+            var firmware = new byte[300];
+            new Random(1).NextBytes(firmware);
+            File.WriteAllBytes(firmwareFile, firmware);
+
+            var (exitCode, output) = Run("-upload_fw", firmwareFile, _device.PortName);
+
+            Assert.Equal(0, exitCode);
+            Assert.DoesNotContain("Failed to write block", output);
+            Assert.Equal(firmware, File.ReadAllBytes(_imageFile));
+        }
+
+        [Fact]
         public void MissingPortFails()
         {
             var (exitCode, output) = Run("-get_uuid", "/dev/pts/no-such-port");
