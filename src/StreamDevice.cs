@@ -20,7 +20,7 @@ namespace CalnoRen
         {
             _deviceStream = deviceStream;
             deviceStream.ReadTimeout = timeoutMS;
-            _timeoutMS = 2000;
+            _timeoutMS = timeoutMS;
             _deviceWriter = new StreamWriter(deviceStream, Encoding.ASCII, 4096, true) { AutoFlush = true };
             _deviceReader = new StreamReader(deviceStream, Encoding.ASCII, false, 4096, true);
         }
