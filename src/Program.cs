@@ -102,11 +102,11 @@ namespace CalnoRen
         {
             using (StreamDevice sd = OpenSerial(comPort))
             {
-                PSBootloaderEnc fs = new PSBootloaderEnc(sd);
-                fs.Init();
+                PSBootloaderEnc bootloader = new PSBootloaderEnc(sd);
+                bootloader.Init();
 
                 byte[] encryptedFile = File.ReadAllBytes(inFilename);
-                fs.UploadFile(encryptedFile);
+                bootloader.UploadFile(encryptedFile);
             }
         }
         
