@@ -142,7 +142,7 @@ namespace CalnoRen
             {
                 var resp = sd.SendCmd("G05");
                 // Prints the reply without its trailing newline.
-                Console.WriteLine(resp.TrimEnd(new char[] { '\n' }));
+                Console.WriteLine(resp.TrimEnd('\n'));
             }
         }
 

@@ -63,7 +63,7 @@ namespace CalnoRen
                 int readByte = _deviceReader.Read();
                 if (readByte > 0)
                 {
-                    readStr += ((char)readByte).ToString();
+                    readStr += (char)readByte;
                     if (readStr.EndsWith(waitStr))
                         return readStr;
                 }
